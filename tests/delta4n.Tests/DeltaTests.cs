@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using talvivia.delta4n.deployer;
+using talvivia.delta4n.env;
+using talvivia.delta4n.transfer;
+using talvivia.schema.delta;
+using Xunit;
+
+namespace talvivia.delta4n.Tests
+{
+    public class DeltaTests
+    {
+        const string BOOTSTRAP =
+            "from talvivia.delta4n import IDeployer\n" +
+            "def deploy():\n" +
+            "    t_host.Delta.Get[IDeployer]().AddData('cat', t_app_info.ID, 'data of ' + t_app_info.ID)\n" +
+            "    t_logger.Info('deployed ' + t_app_info.ID)\n" +
+            "def undeploy():\n" +
+            "    t_host.Delta.Get[IDeployer]().RemoveData('cat', t_app_info.ID)\n" +
+            "    t_logger.Info('undeployed ' + t_app_info.ID)\n";
+
+        [Fact]
+        public void TransferLandsTheAppsAndTheDeployerRunsThem()
+        {
+            using (var env = new DeltaEnv())
+            {
+                env.AddApp("testhost", "hello", BOOTSTRAP);
+                env.AddApp("testhost", "other", BOOTSTRAP);
+                env.AddApp("testhost", "broken", "def deploy():\n    raise Exception('no')\ndef undeploy():\n    pass\n");
+                IConfig config = new ServerAddressConfig(Common.GetConfigDirectory(true));
+                env.Delta = DeltaFactory.CreateDelta(Common.GetBaseDirectory(true), "testhost", config, env.LogConfig, env, env, null);
+                ITransfer transfer = env.Delta.Get<ITransfer>();
+                IDeployer deployer = env.Delta.Get<IDeployer>();
+                SyncCompleteEventArgs synced = null;
+                transfer.SyncComplete += (s, e) => synced = e;
+
+                Assert.True(transfer.Sync());
+
+                string home = Path.Combine(env.Base, "testhost");
+                Assert.True(synced.Success);
+                Assert.Equal(3, synced.CurrentList.Count);
+                Assert.True(File.Exists(Path.Combine(home, "Archives", "hello", "hello.tml")));
+                Assert.True(File.Exists(Path.Combine(home, "Archives", "hello", "hello.sig")));
+                TSSDeltaApp hello = Common.Find(synced.CurrentList, "hello");
+                Assert.True(File.Exists(Path.Combine(hello.Path, "bootstrap_testhost.py")));
+                Assert.True(File.Exists(hello.Path + ".sig"));
+                Assert.Equal(3, Common.Read(Path.Combine(home, "manifest_server.xml")).Count);
+
+                List<TSSDeltaApp> updated = null;
+                deployer.UpdateComplete += (s, e) => updated = e.CurrentList;
+                deployer.Start();
+                Assert.Equal("data of hello", deployer.GetData("cat", "hello"));
+                Assert.Equal(2, deployer.GetAllData("cat").Count);
+                Assert.Equal("broken", deployer.GetBlackList()[0].ID);
+                Assert.Equal(2, updated.Count);
+
+                Common.Write(Path.Combine(home, "manifest_server.xml"), Common.Remove(synced.CurrentList, "hello"));
+                ((Deployer)deployer).StartUpdate();
+                Assert.Null(deployer.GetData("cat", "hello"));
+                Assert.Single(deployer.GetDeltaApplications());
+                deployer.Stop();
+                Assert.Empty(deployer.GetAllData("cat"));
+
+                string guest = File.ReadAllText(Path.Combine(home, "guest.log"));
+                Assert.Contains("deployed hello", guest);
+                Assert.Contains("undeployed hello", guest);
+                Assert.Contains("START", File.ReadAllText(Path.Combine(home, "host.log")));
+            }
+        }
+
+        [Fact]
+        public void PollingTransferSyncsOnItsTimerAndAnEmptyAddressFails()
+        {
+            using (var env = new DeltaEnv())
+            {
+                env.AddApp("polled", "hello", BOOTSTRAP);
+                IConfig config = new ServerAddressConfig(Common.GetConfigDirectory(true));
+                env.Delta = DeltaFactory.CreateDelta(Common.GetBaseDirectory(true), "polled", config, env.LogConfig, env, env, null);
+                var transfer = (PollingTransfer)env.Delta.Get<ITransfer>();
+                var synced = new System.Threading.ManualResetEvent(false);
+                transfer.SyncComplete += (s, e) => { if (e.Success) synced.Set(); };
+                transfer.mInterval = 200;
+
+                transfer.Start();
+                Assert.True(synced.WaitOne(10000));
+                transfer.Stop();
+
+                File.WriteAllText(Path.Combine(env.Base, "Conf", "server-conf.xml"), "<ServerConfig><Server></Server></ServerConfig>");
+                SyncCompleteEventArgs failed = null;
+                transfer.SyncComplete += (s, e) => failed = e;
+                Assert.False(transfer.Sync());
+                Assert.False(failed.Success);
+            }
+        }
+    }
+}
