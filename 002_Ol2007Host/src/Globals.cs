@@ -19,6 +19,12 @@ namespace Ol2007Host
         private Globals()
         {
         }
+
+        private static ThisAddIn _ThisAddIn;
+
+        private static ThisRibbonCollection _ThisRibbonCollection;
+
+        private static ThisFormRegionCollection _ThisFormRegionCollection;
         
         /// <summary>
         ///   Gets the object that is associated with the Outlook solution and provides access to other objects that

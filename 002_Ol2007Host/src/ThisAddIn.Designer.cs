@@ -7,6 +7,12 @@ namespace Ol2007Host {
     using Microsoft.Office.Interop.Outlook;
 	public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase {
         
+        internal Microsoft.Office.Tools.CustomTaskPaneCollection CustomTaskPanes;
+        
+        private global::System.Object missing;
+        
+        internal Microsoft.Office.Interop.Outlook.Application Application;
+        
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
         public ThisAddIn(Microsoft.Office.Tools.Outlook.Factory factory, System.IServiceProvider serviceProvider) : 

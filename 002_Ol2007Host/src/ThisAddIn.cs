@@ -25,6 +25,13 @@ namespace Ol2007Host
     [PermissionSet(SecurityAction.Demand, Name="FullTrust")]
 	public sealed partial class ThisAddIn : IHost
     {
+		private static readonly string HOST_NAME;
+
+		private IDeltaMap mDelta;
+		private BootstrapLog mLog;
+		private Ribbon ribbon;
+		private bool mTransferEnabled;
+
 		static ThisAddIn()
 		{
 			HOST_NAME = "ol2007";
