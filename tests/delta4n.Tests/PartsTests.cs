@@ -148,22 +148,34 @@ namespace talvivia.delta4n.Tests
         }
 
         [Fact]
-        public void ConfigDialogDisablesItsButtonsForAnEmptyAddress()
+        public void ConfigDialogDisablesItsButtonsForAnEmptyAddressAndOkSaves()
         {
-            using (var ui = new ConfigUI(Path.GetTempPath()))
+            string dir = Path.Combine(Path.GetTempPath(), "ui-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            using (var ui = new ConfigUI(dir))
             {
                 ui.Show();
-                Control ok = ui.Controls.Find("mOKButton", true)[0];
+                var ok = (Button)ui.Controls.Find("mOKButton", true)[0];
                 Control tryButton = ui.Controls.Find("mTryButton", true)[0];
                 Assert.False(ok.Enabled);
                 Assert.False(tryButton.Enabled);
                 ui.Controls.Find("mAddressInput", true)[0].Text = " 127.0.0.1 ";
                 Assert.True(ok.Enabled);
                 Assert.True(tryButton.Enabled);
-                Assert.Equal("127.0.0.1", ui.ServerAddress);
-                ui.DialogResult = DialogResult.OK;
-                ui.Close();
+
+                ok.PerformClick();
+                for (int i = 0; i < 100 && ui.DialogResult != DialogResult.OK; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                }
+                Assert.Equal(DialogResult.OK, ui.DialogResult);
             }
+            var saved = new ServerAddressConfig(dir);
+            saved.Refresh();
+            Assert.Equal("127.0.0.1", saved.ServerAddress);
+            saved.Dispose();
+            Directory.Delete(dir, true);
         }
 
         [Fact]
