@@ -1,5 +1,3 @@
-using System;
-
 namespace talvivia.schema.delta
 {
     /// <summary>
