@@ -19,10 +19,7 @@ namespace Microsoft.Office.Core
         string GetCustomUI(string RibbonID);
     }
 
-    public interface IRibbonUI
-    {
-        void Invalidate();
-    }
+    public interface IRibbonUI { }
 
     public interface IRibbonControl
     {
