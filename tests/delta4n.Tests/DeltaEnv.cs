@@ -28,13 +28,17 @@ namespace talvivia.delta4n.Tests
         }
 
         /// <summary>
-        /// An app folder on the RMS stand-in whose bootstrap for pHost is pBootstrap.
+        /// An app folder on the RMS stand-in whose bootstrap for pHost is pBootstrap; added again,
+        /// its file is a second newer, so the app has a new version.
         /// </summary>
         public void AddApp(string pHost, string pID, string pBootstrap)
         {
             string dir = Path.Combine(Data, pHost, pID);
+            string file = Path.Combine(dir, "bootstrap_" + pHost + ".py");
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "bootstrap_" + pHost + ".py"), pBootstrap);
+            DateTime before = File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
+            File.WriteAllText(file, pBootstrap);
+            if (before != DateTime.MinValue) File.SetLastWriteTimeUtc(file, before.AddSeconds(1));
         }
 
         public string LogConfig

@@ -46,6 +46,11 @@ namespace talvivia.delta4n.Tests
                 Assert.True(File.Exists(Path.Combine(hello.Path, "bootstrap_testhost.py")));
                 Assert.True(File.Exists(hello.Path + ".sig"));
                 Assert.Equal(3, Common.Read(Path.Combine(home, "manifest_server.xml")).Count);
+                Assert.False(transfer.Sync());
+                Assert.False(synced.WroteManifest);
+                env.AddApp("testhost", "other", BOOTSTRAP);
+                Assert.True(transfer.Sync());
+                Assert.True(synced.WroteManifest);
 
                 List<TSSDeltaApp> updated = null;
                 deployer.UpdateComplete += (s, e) => updated = e.CurrentList;

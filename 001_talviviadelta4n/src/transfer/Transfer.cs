@@ -80,7 +80,9 @@ namespace talvivia.delta4n.transfer
             {
                 try
                 {
-                    return Sync(mDownloader.GetList(GetServerAddress()));
+                    bool _wrote;
+                    Sync(mDownloader.GetList(GetServerAddress()), out _wrote);
+                    return _wrote;
                 }
                 catch (Exception e)
                 {
@@ -91,12 +93,22 @@ namespace talvivia.delta4n.transfer
 
             public bool Sync(List<TSSDeltaApp> pAppList)
             {
+                bool _wrote;
+                return Sync(pAppList, out _wrote);
+            }
+
+            /// <summary>
+            /// Sync(List) that also tells whether a new manifest was written.
+            /// </summary>
+            protected bool Sync(List<TSSDeltaApp> pAppList, out bool pWroteManifest)
+            {
+                pWroteManifest = false;
                 try
                 {
                     List<TSSDeltaApp> _archives = mDownloader.Sync(pAppList, GetServerAddress());
                     List<TSSDeltaApp> _production = mExtractor.Sync(_archives);
-                    bool _wrote = mManifestWriter.Sync(_production);
-                    OnSyncComplete(_production, _wrote, null);
+                    pWroteManifest = mManifestWriter.Sync(_production);
+                    OnSyncComplete(_production, pWroteManifest, null);
                     return true;
                 }
                 catch (Exception e)
