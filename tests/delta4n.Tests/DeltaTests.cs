@@ -74,6 +74,65 @@ namespace talvivia.delta4n.Tests
             }
         }
 
+        const string LABELLED =
+            "from talvivia.delta4n import IDeployer\n" +
+            "def deploy():\n" +
+            "    t_host.Delta.Get[IDeployer]().AddData('cat', t_app_info.ID, '{0}')\n" +
+            "    t_logger.Info('{0} deployed')\n" +
+            "def undeploy():\n" +
+            "    t_host.Delta.Get[IDeployer]().RemoveData('cat', t_app_info.ID)\n" +
+            "    t_logger.Info('{0} undeployed')\n";
+
+        [Fact]
+        public void AChangedAppReplacesTheRunningOneAndAFailedOneIsRolledBack()
+        {
+            using (var env = new DeltaEnv())
+            {
+                env.AddApp("updated", "app", String.Format(LABELLED, "v1"));
+                IConfig config = new ServerAddressConfig(Common.GetConfigDirectory(true));
+                env.Delta = DeltaFactory.CreateDelta(Common.GetBaseDirectory(true), "updated", config, env.LogConfig, env, env, null);
+                ITransfer transfer = env.Delta.Get<ITransfer>();
+                var deployer = (Deployer)env.Delta.Get<IDeployer>();
+                string guest = Path.Combine(env.Base, "updated", "guest.log");
+                Assert.True(transfer.Sync());
+                deployer.Start();
+                Assert.Equal("v1", deployer.GetData("cat", "app"));
+
+                env.AddApp("updated", "app", String.Format(LABELLED, "v2"));
+                Assert.True(transfer.Sync());
+                Update(deployer, () => "v2".Equals(deployer.GetData("cat", "app")));
+                deployer.StartUpdate();
+                string log = File.ReadAllText(guest);
+                Assert.True(log.IndexOf("v1 undeployed") < log.IndexOf("v2 deployed"));
+                TSSDeltaApp v2 = deployer.GetDeltaApplications()[0].Application;
+
+                env.AddApp("updated", "app", "def deploy():\n    raise Exception('v3')\ndef undeploy():\n    pass\n");
+                Assert.True(transfer.Sync());
+                Update(deployer, () => deployer.GetBlackList().Count == 1);
+                Assert.NotEqual(v2.Version, deployer.GetBlackList()[0].Version);
+                Assert.Equal(v2.Version, deployer.GetDeltaApplications()[0].Application.Version);
+                Assert.Equal("v2", deployer.GetData("cat", "app"));
+                log = File.ReadAllText(guest);
+                Assert.Equal(2, log.Split(new[] { "v2 deployed" }, StringSplitOptions.None).Length - 1);
+                Assert.True(log.LastIndexOf("v2 undeployed") < log.LastIndexOf("v2 deployed"));
+                deployer.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Updates the deployer until pDone holds; an update the manifest watcher already runs
+        /// makes StartUpdate skip.
+        /// </summary>
+        static void Update(Deployer pDeployer, Func<bool> pDone)
+        {
+            for (int i = 0; i < 100 && !pDone(); i++)
+            {
+                pDeployer.StartUpdate();
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.True(pDone());
+        }
+
         [Fact]
         public void PollingTransferSyncsOnItsTimerAndAnEmptyAddressFails()
         {
