@@ -101,9 +101,9 @@ namespace talvivia.delta4n.Tests
                 env.AddApp("updated", "app", String.Format(LABELLED, "v2"));
                 Assert.True(transfer.Sync());
                 Update(deployer, () => "v2".Equals(deployer.GetData("cat", "app")));
-                deployer.StartUpdate();
+                deployer.StartUpdate(); // nothing changed: v2 must not deploy again
                 string log = File.ReadAllText(guest);
-                Assert.True(log.IndexOf("v1 undeployed") < log.IndexOf("v2 deployed"));
+                Assert.InRange(log.IndexOf("v1 undeployed"), 0, log.IndexOf("v2 deployed"));
                 TSSDeltaApp v2 = deployer.GetDeltaApplications()[0].Application;
 
                 env.AddApp("updated", "app", "def deploy():\n    raise Exception('v3')\ndef undeploy():\n    pass\n");
@@ -114,7 +114,7 @@ namespace talvivia.delta4n.Tests
                 Assert.Equal("v2", deployer.GetData("cat", "app"));
                 log = File.ReadAllText(guest);
                 Assert.Equal(2, log.Split(new[] { "v2 deployed" }, StringSplitOptions.None).Length - 1);
-                Assert.True(log.LastIndexOf("v2 undeployed") < log.LastIndexOf("v2 deployed"));
+                Assert.InRange(log.LastIndexOf("v2 undeployed"), 0, log.LastIndexOf("v2 deployed"));
                 deployer.Stop();
             }
         }
