@@ -163,17 +163,22 @@ namespace talvivia.delta4n.transfer
 
                 TSSDeltaAppList _list = null;
 
+                // first try ssl, then no ssl; the archives are then fetched the way that answered
                 bool success = false;
                 try
                 {
-                    _list = GetDeltaAppList(_request_nossl);
+                    _list = GetDeltaAppList(_request_ssl);
                     success = true;
                 }
                 catch (WebException) {
-                    _list = GetDeltaAppList(_request_ssl);
+                    _list = GetDeltaAppList(_request_nossl);
                 }
 
                 if (success)
+                {
+                    SUCCESSFUL_URI_PATTERN = URI_PATTERN_SSL;
+                }
+                else
                 {
                     SUCCESSFUL_URI_PATTERN = URI_PATTERN_NO_SSL;
                 }
