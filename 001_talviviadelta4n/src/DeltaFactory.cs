@@ -140,8 +140,7 @@ namespace talvivia.delta4n {
       ILog[] loggers = CreateLogger(pLogConfigFilePath, pBaseDirectory, pHostName);
       ILog logger = null;
       ILog guestLogger = null;
-      // CreateLogger returns null when setup fails; reading Length on null throws
-      // NullReferenceException here.
+      // CreateLogger throws, with the cause, when setup fails.
       if(loggers.Length > 1) {
         logger = loggers[0];
         guestLogger = loggers[1];
@@ -162,7 +161,6 @@ namespace talvivia.delta4n {
 
       // Startup banner for logs
       String banner = GetStartupBanner();
-      // Throws when logger is null, so a failed log setup stops creation here.
       logger.Info(banner);
 
       IUpdateTrigger timer = new UpdateTimer(logger);
@@ -204,7 +202,7 @@ namespace talvivia.delta4n {
     }
 
     /// <summary>
-    /// Returns [host, guest] on success, or null on any exception, with the error swallowed.
+    /// Returns [host, guest]; when the setup fails, throws an exception that holds the cause.
     /// </summary>
     internal static ILog[] CreateLogger(string pLogConfigFilePath, string pBaseDirectory, string pTargetApplicationName) {
 
@@ -251,11 +249,9 @@ namespace talvivia.delta4n {
         return new ILog[]{LogManager.GetLogger("DeltaHostLogger"), LogManager.GetLogger("DeltaGuestLogger")};
 
       }
-      catch(Exception) {
-        // Noop
+      catch(Exception e) {
+        throw new Exception("Failed to set up logging from " + pLogConfigFilePath, e);
       }
-
-      return null;
     }
 
     // Relay logging configuration to Log4Net

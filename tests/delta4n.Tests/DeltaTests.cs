@@ -29,6 +29,8 @@ namespace talvivia.delta4n.Tests
                 env.AddApp("testhost", "other", BOOTSTRAP);
                 env.AddApp("testhost", "broken", "def deploy():\n    raise Exception('no')\ndef undeploy():\n    pass\n");
                 IConfig config = new ServerAddressConfig(Common.GetConfigDirectory(true));
+                string underAFile = Path.Combine(env.Base, "Conf", "server-conf.xml", "log.xml");
+                Assert.NotNull(Assert.ThrowsAny<Exception>(() => DeltaFactory.CreateDelta(Common.GetBaseDirectory(true), "testhost", config, underAFile, env, env, null)).InnerException);
                 env.Delta = DeltaFactory.CreateDelta(Common.GetBaseDirectory(true), "testhost", config, env.LogConfig, env, env, null);
                 ITransfer transfer = env.Delta.Get<ITransfer>();
                 IDeployer deployer = env.Delta.Get<IDeployer>();
@@ -131,6 +133,37 @@ namespace talvivia.delta4n.Tests
                 System.Threading.Thread.Sleep(100);
             }
             Assert.True(pDone());
+        }
+
+        [Fact]
+        public void StopWaitsForAnUpdateInFlightAndTheTimerOutlivesAFailingTick()
+        {
+            using (var env = new DeltaEnv())
+            {
+                env.AddApp("stopped", "slow", "import time\ndef deploy():\n    t_logger.Info('slow deploying')\n    time.sleep(2)\ndef undeploy():\n    t_logger.Info('slow undeployed')\n");
+                IConfig config = new ServerAddressConfig(Common.GetConfigDirectory(true));
+                env.Delta = DeltaFactory.CreateDelta(Common.GetBaseDirectory(true), "stopped", config, env.LogConfig, env, env, null);
+                var deployer = (Deployer)env.Delta.Get<IDeployer>();
+                string guest = Path.Combine(env.Base, "stopped", "guest.log");
+                deployer.Start();
+                Assert.True(env.Delta.Get<ITransfer>().Sync()); // the manifest watcher deploys it
+                for (int i = 0; i < 200 && !(File.Exists(guest) && File.ReadAllText(guest).Contains("slow deploying")); i++)
+                {
+                    System.Threading.Thread.Sleep(50);
+                }
+                deployer.Stop();
+                for (int i = 0; i < 100 && deployer.IsBusy; i++) System.Threading.Thread.Sleep(50);
+                Assert.Empty(deployer.GetDeltaApplications());
+                Assert.Contains("slow undeployed", File.ReadAllText(guest));
+            }
+
+            int ticks = 0;
+            var timer = new UpdateTimer(50, null);
+            timer.UpdateNow += (s, e) => { if (++ticks == 2) throw new Exception("tick"); };
+            timer.Start();
+            for (int i = 0; i < 100 && ticks < 3; i++) System.Threading.Thread.Sleep(50);
+            timer.Stop();
+            Assert.True(ticks >= 3);
         }
 
         [Fact]

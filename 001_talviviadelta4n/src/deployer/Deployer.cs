@@ -123,8 +123,8 @@ namespace talvivia.delta4n.deployer
                 }
             }
 
-            // Cancel before Shutdown, so an update still in flight discards its result instead of
-            // deploying into a map that is being cleared.
+            // Cancel before Shutdown, so an update that has not reached the map yet discards its
+            // result; Shutdown waits for one already updating the map.
             mCancelled = true;
             Shutdown();
             mBlackList.Clear();
@@ -373,30 +373,43 @@ namespace talvivia.delta4n.deployer
         {
             if (mLog != null) { mLog.Info("Shutting down delta applications."); }
 
-            // Engines are destroyed in the order Common.Sort gives with the true flag. The count
-            // and result of each Destroy are logged.
-            List<IAppAndEngine> aeList = Common.Sort(mMap.Values, true);
-            
-            int destroySuccess = 0, destroyFail = 0;
-            int initialSize = mMap.Count;
-            foreach (IAppAndEngine ae in aeList)
+            // Waits for an update in flight to release the map, so its engines are shut down too.
+            // That update may Invoke onto this thread, so messages are pumped meanwhile.
+            while (!Monitor.TryEnter(mMapLock, 100))
             {
-                if (mFactory.Destroy(ae, mName))
+                Application.DoEvents();
+            }
+            try
+            {
+                // Engines are destroyed in the order Common.Sort gives with the true flag. The count
+                // and result of each Destroy are logged.
+                List<IAppAndEngine> aeList = Common.Sort(mMap.Values, true);
+
+                int destroySuccess = 0, destroyFail = 0;
+                int initialSize = mMap.Count;
+                foreach (IAppAndEngine ae in aeList)
                 {
-                    destroySuccess++;
+                    if (mFactory.Destroy(ae, mName))
+                    {
+                        destroySuccess++;
+                    }
+                    else
+                    {
+                        destroyFail++;
+                    }
                 }
-                else
+
+                mMap.Clear();
+                if (mLog != null)
                 {
-                    destroyFail++;
+                    mLog.InfoFormat(
+                        "{0} delta application(s) shutdown: success={1} fail={2}",
+                        initialSize, destroySuccess, destroyFail);
                 }
             }
-
-            mMap.Clear();
-            if (mLog != null)
+            finally
             {
-                mLog.InfoFormat(
-                    "{0} delta application(s) shutdown: success={1} fail={2}",
-                    initialSize, destroySuccess, destroyFail);
+                Monitor.Exit(mMapLock);
             }
         }
 

@@ -60,6 +60,7 @@ namespace talvivia.delta4n.deployer
             {
                 mbPauseUpdate = true;
                 mWatcher.EnableRaisingEvents = false;
+                mWatcher.Dispose();
                 mWatcher = null;
             }
         }

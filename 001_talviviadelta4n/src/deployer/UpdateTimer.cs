@@ -66,6 +66,7 @@ namespace talvivia.delta4n.deployer
                 if (mTimer != null)
                 {
                     mTimer.Stop();
+                    mTimer.Dispose();
                     mTimer = null;
                 }
             }
@@ -74,18 +75,23 @@ namespace talvivia.delta4n.deployer
 
         protected void HandleTick (System.Object pSender, ElapsedEventArgs pArgs)
         {
-            OnTimerTicked();
-
-            // Start again only if Stop has not cleared mTimer while the handlers were running;
-            // otherwise a stopped timer would come back to life.
-            lock(this)
+            try
             {
-                // Another thread may have called Stop()
-                // between the check immediately above and this line;
-                // so we must check again.
-                if (mTimer != null)
+                OnTimerTicked();
+            }
+            finally
+            {
+                // Start again, even after a handler threw, only if Stop has not cleared mTimer
+                // while the handlers were running; otherwise a stopped timer would come back to life.
+                lock(this)
                 {
-                    mTimer.Start();
+                    // Another thread may have called Stop()
+                    // between the check immediately above and this line;
+                    // so we must check again.
+                    if (mTimer != null)
+                    {
+                        mTimer.Start();
+                    }
                 }
             }
         }
