@@ -21,6 +21,11 @@ namespace talvivia.delta4n.Tests
             HandleCommand(this, args);
             return args.Message;
         }
+
+        public string Paths(params string[] pPaths)
+        {
+            return ToPathsString(new List<string>(pPaths));
+        }
     }
 
     public class PartsTests
@@ -89,6 +94,8 @@ namespace talvivia.delta4n.Tests
                 Assert.Equal("Buffer saved to: " + saved, console.Enter("\\s " + saved));
                 Assert.Equal("Error: file path not specified", console.Enter("\\s"));
                 Assert.Equal("True", console.Enter("t_this_console is not None"));
+                Assert.Equal("/tmp/it's", console.Enter(console.Paths("/tmp/it's")));
+                Assert.Equal("C:\\", console.Enter(console.Paths("C:\\")));
             }
             File.Delete(saved);
         }
@@ -126,6 +133,10 @@ namespace talvivia.delta4n.Tests
                 var again = new ServerAddressConfig(dir);
                 again.Refresh();
                 Assert.Equal("127.0.0.1", again.ServerAddress);
+                again.ServerAddress = "localhost";
+                again.SaveAll();
+                for (int i = 0; i < 100 && server.ServerAddress != "localhost"; i++) System.Threading.Thread.Sleep(50);
+                Assert.Equal("localhost", server.ServerAddress);
 
                 // Encrypting needs PasswordDeriveBytes.CryptDeriveKey, which Mono does not offer, so
                 // only the plain branch of the password runs here.
@@ -139,7 +150,12 @@ namespace talvivia.delta4n.Tests
                 Assert.Equal("ann", read.UserName);
                 Assert.Equal("plain", read.Password);
                 Assert.Equal(9000, read.RemotingPort);
-                server.Dispose(); again.Dispose(); config.Dispose(); read.Dispose();
+                read.RemotingPort = 9100;
+                read.SaveAll();
+                var saved = new TConfig(dir);
+                saved.Refresh();
+                Assert.Equal(9100, saved.RemotingPort);
+                server.Dispose(); again.Dispose(); config.Dispose(); read.Dispose(); saved.Dispose();
             }
             finally
             {
@@ -220,6 +236,7 @@ namespace talvivia.delta4n.Tests
                 Assert.Equal(new[] { "gone.tml_4" }, Deployer.UnusedProductionDirs(merged, home).ToArray());
                 Deployer.CleanProductionDir(merged, home, null);
                 Assert.Equal(new[] { "a.tml_1" }, Array.ConvertAll(Directory.GetFileSystemEntries(prod), Path.GetFileName));
+                Assert.Equal(0, Extractor.DeleteAll(Path.Combine(home, "none"), null));
             }
             finally
             {

@@ -24,7 +24,7 @@ namespace talvivia.delta4n.env {
         }
 
         public void SaveAll() {
-            mServerConf.Init();
+            mServerConf.Write();
         }
 
         public void Dispose() {

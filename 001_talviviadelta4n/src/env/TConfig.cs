@@ -34,8 +34,8 @@ namespace talvivia.delta4n.env {
         }
 
         public void SaveAll() {
-            mLoginConf.Init();
-            mRemotingConf.Init();
+            mLoginConf.Write();
+            mRemotingConf.Write();
         }
 
         public void Dispose() {

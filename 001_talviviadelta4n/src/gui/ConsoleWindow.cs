@@ -162,7 +162,7 @@ namespace talvivia.delta4n.gui {
                 lPathsString = lPaths[0];
                 mData.mOpenInitDir = Path.GetDirectoryName(lPathsString);
 
-                lPathsString = "r'" + lPathsString + "'";
+                lPathsString = ToPyString(lPathsString);
             }
 
             if (lPathsString != null) mPrompt.InsertCommand(lPathsString);
@@ -174,19 +174,27 @@ namespace talvivia.delta4n.gui {
             foreach (String lPath in pPaths) {
                 if (lbFirst) {
                     lbFirst = false;
-                    lBuffer.Append("r'" + lPath + "'");
+                    lBuffer.Append(ToPyString(lPath));
                 }
                 else {
-                    lBuffer.Append(", r'" + lPath + "'");
+                    lBuffer.Append(", " + ToPyString(lPath));
                 }
             }
             return lBuffer.ToString();
         }
 
+        /// <summary>
+        /// A python string literal of the path: a quote or a final backslash would end or break
+        /// a raw literal, so both are escaped.
+        /// </summary>
+        internal static String ToPyString(String pPath) {
+            return "'" + pPath.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
+        }
+
         protected void HandleDirPath(object pSender, EventArgs pArgs) {
             String lPath = QueryDir(this);
             if (lPath != null) {
-                mPrompt.InsertCommand("r'" + lPath + "'");
+                mPrompt.InsertCommand(ToPyString(lPath));
             }
         }
 
@@ -195,14 +203,14 @@ namespace talvivia.delta4n.gui {
             if (lPath != null) {
                 mData.mOpenInitDir = Path.GetDirectoryName(lPath);
 
-                mPrompt.InsertCommand("execfile(r'" + lPath + "')");
+                mPrompt.InsertCommand("execfile(" + ToPyString(lPath) + ")");
             }
         }
 
         protected void HandleAddToPath(object sender, EventArgs e) {
             String lPath = QueryDir(this);
             if (lPath != null) {
-                mPrompt.InsertCommand("import sys\r\nsys.path.append(r'" + lPath + "')");
+                mPrompt.InsertCommand("import sys\r\nsys.path.append(" + ToPyString(lPath) + ")");
             }
         } 
 
@@ -225,8 +233,10 @@ namespace talvivia.delta4n.gui {
 
         protected override void OnClosing(CancelEventArgs e) {
             if (this.mPersistSettings && this.mData != null) {
-                mData.mLocation = this.Location;
-                mData.mSize = this.Size;
+                // A minimized window's own bounds lie off screen; the ones it restores to are kept.
+                Rectangle lBounds = (this.WindowState == FormWindowState.Minimized) ? this.RestoreBounds : this.Bounds;
+                mData.mLocation = lBounds.Location;
+                mData.mSize = lBounds.Size;
 
                 mData.Write(this.mPersistenceID);
             }

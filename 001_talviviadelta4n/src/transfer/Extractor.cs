@@ -163,6 +163,11 @@ namespace talvivia.delta4n.transfer
 
             internal static int DeleteAll(string pProductionDir, ILog pLog)
             {
+                if (Directory.Exists(pProductionDir) == false)
+                {
+                    return 0;
+                }
+
                 string[] _dirs = Directory.GetDirectories(pProductionDir);
                 int _deletes = 0;
 

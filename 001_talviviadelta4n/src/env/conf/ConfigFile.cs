@@ -82,9 +82,13 @@ namespace talvivia.delta4n.env.conf
     protected void HandleChanged(object pSender, FileSystemEventArgs pArgs)
     {
       // Runs on a watcher thread; a single write can raise more than one Changed event, and only
-      // the first of them is skipped.
+      // the first of them is skipped. A file caught in the middle of an outside write does not
+      // parse; the settings read before stay until the event that ends that write.
       if (!this.mbJustWrote)
-        this.Read();
+      {
+        try { this.Read(); }
+        catch (Exception) { }
+      }
       
       this.mbJustWrote = false;
     }
@@ -142,6 +146,7 @@ namespace talvivia.delta4n.env.conf
       watch.NotifyFilter = NotifyFilters.LastWrite;
       watch.Changed += pHandler;
       watch.EndInit();
+      watch.EnableRaisingEvents = true;
 
       return watch;
     }
