@@ -39,6 +39,7 @@ namespace talvivia.utils
 			byte[] inputBytes = encoding.GetBytes(pStringData);
 			// Compute the hash
 			byte[] hash_result = hash.ComputeHash(inputBytes);
+			hash.Dispose();
 			// Convert to string
 			string hash_data = HexByteConverter.ByteArrayToUndelimitedHex(hash_result);
 			// Return

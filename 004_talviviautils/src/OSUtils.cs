@@ -436,6 +436,7 @@ namespace talvivia.utils
             else
             {
                 appVer = key.GetValue(null) as string;
+                key.Close();
 
                 if (string.IsNullOrEmpty(appVer))
                 {
@@ -522,7 +523,10 @@ namespace talvivia.utils
             }
             else
             {
-                return localMachineRoot.OpenSubKey(keyPath);
+                using (localMachineRoot)
+                {
+                    return localMachineRoot.OpenSubKey(keyPath);
+                }
             }
         }
 
@@ -533,6 +537,7 @@ namespace talvivia.utils
             if (key != null)
             {
                 res = key.GetValue(keyName);
+                key.Close();
             }
 
             return res;

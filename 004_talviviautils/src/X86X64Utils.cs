@@ -111,6 +111,7 @@ namespace talvivia.utils
         {
             tsCoreManifestFile = Path.Combine(mAppPath, tsCoreManifestFile);
             frontendManifestFile = Path.Combine(mAppPath, frontendManifestFile);
+            string err_file = tsCoreManifestFile;
             
             try
             {
@@ -120,6 +121,7 @@ namespace talvivia.utils
                     File.Delete(tsCoreManifestFile);
                 }
 
+                err_file = frontendManifestFile;
                 if (File.Exists(frontendManifestFile))
                 {
                     mLogger.Log("Old frontend.dll manifest file is existing, delete it.");
@@ -129,7 +131,7 @@ namespace talvivia.utils
             catch (Exception ex)
             {
                 mLogger.LogError("Delete old manifest file failed. It's {0}" + Environment.NewLine + "{1}",
-                    tsCoreManifestFile, ex.ToString());
+                    err_file, ex.ToString());
             }
         }
 
@@ -173,6 +175,7 @@ namespace talvivia.utils
                     {
                         mLogger.Log("Successfully converted TSCoreservices.exe to run as 32-bit: ");
                     }
+                    proc.Close();
                 }
                 else
                 {
