@@ -120,7 +120,7 @@ namespace talvivia.utils
                 targetPath = Path.Combine(directory, numberedFileName);
 
                 // Length of the shortest candidate, counting the digits of the next number.
-                testPathLength = 1 + directory.Length + ext.Length + ((num + 1) / 10 + 1);
+                testPathLength = 1 + directory.Length + ext.Length + (num + 1).ToString().Length;
 
                 // Safety check.
                 if (num++ > MaxIncrementalPathFix) break;
@@ -220,7 +220,7 @@ namespace talvivia.utils
                 using (var environmentalKey = Registry.CurrentUser.OpenSubKey("Environment", false))
                 {
                     string oneDriveRoot = environmentalKey?.GetValue(key)?.ToString();
-                    if (!string.IsNullOrEmpty(oneDriveRoot) && Directory.Exists(oneDriveRoot))
+                    if (!string.IsNullOrEmpty(oneDriveRoot) && Directory.Exists(oneDriveRoot) && uri.LocalPath.IndexOf("Documents") >= 0)
                     {
                         // Drops the part of the url up to and including "Documents/", keeping the path below it.
                         var checkPrefix = uri.LocalPath.Substring(uri.LocalPath.IndexOf("Documents") + "Documents/".Length);
@@ -514,7 +514,7 @@ namespace talvivia.utils
             fname = fname.Substring(0, fname.Length - 5);
           }
         }
-        else if (fname.ToLower().EndsWith(ext))
+        else if (fname.ToLower().EndsWith(ext.ToLower()))
         {
           fname = fname.Substring(0, fname.Length - ext.Length);
         }

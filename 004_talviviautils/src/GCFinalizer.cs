@@ -10,17 +10,21 @@ namespace talvivia.utils
 	{
 		/// <summary>
 		/// Returns false if the finalizers are still running when the timeout ends. The timer
-		/// interrupts the calling thread, so an interrupt that arrives after the wait has finished
-		/// could reach later code.
+		/// interrupts the calling thread only while the wait lasts; an interrupt that comes as the
+		/// wait ends is taken here and does not reach later code.
 		/// </summary>
 		public static bool WaitForPendingFinalizers(int milliseconds)
 		{
+			// The thread the timer interrupts; cleared under its lock once the wait is over.
+			Thread[] waiter = new Thread[] { Thread.CurrentThread };
 			try 
 			{
-				using (Timer timer = new Timer(new TimerCallback(CallBack), Thread.CurrentThread , milliseconds, Timeout.Infinite))
+				using (Timer timer = new Timer(new TimerCallback(CallBack), waiter , milliseconds, Timeout.Infinite))
 				{
 					GC.WaitForPendingFinalizers();
 				}
+				lock (waiter) { waiter[0] = null; }
+				Thread.Sleep(0);
 			}
 			catch (ThreadInterruptedException)
 			{
@@ -31,8 +35,11 @@ namespace talvivia.utils
 
 		private static void CallBack(object o)
 		{
-			Thread mainThread = o as Thread;
-			mainThread.Interrupt();
+			Thread[] waiter = o as Thread[];
+			lock (waiter)
+			{
+				if (waiter[0] != null) waiter[0].Interrupt();
+			}
 		}
 	}
 }

@@ -44,10 +44,20 @@ namespace talvivia.utils
 				int entrySize = cacheSize;
 				IntPtr entry = Marshal.AllocHGlobal( entrySize);
 				// The buffer is freed in finally on every path after this point.
-				Win32.GetUrlCacheEntryInfo( URL, entry, ref cacheSize);
+				bool found = Win32.GetUrlCacheEntryInfo( URL, entry, ref cacheSize);
+				// ERROR_INSUFFICIENT_BUFFER: the entry is larger than the first one; cacheSize now
+				// holds its size.
+				if( !found && Marshal.GetLastWin32Error() == 122 )
+				{
+					entry = Marshal.ReAllocHGlobal( entry, (IntPtr) cacheSize );
+					found = Win32.GetUrlCacheEntryInfo( URL, entry, ref cacheSize);
+				}
 
 				try
 				{
+					// Not in the cache: the buffer holds no entry.
+					if( !found )
+						return cachedName;
                     Win32.INTERNET_CACHE_ENTRY_INFO cacheEntry = (Win32.INTERNET_CACHE_ENTRY_INFO) Marshal.PtrToStructure(entry, typeof(Win32.INTERNET_CACHE_ENTRY_INFO));
 					cachedName = (string ) Marshal.PtrToStringAuto( cacheEntry.lpszLocalFileName );
 				

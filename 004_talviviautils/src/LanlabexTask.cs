@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -262,16 +263,18 @@ namespace talvivia.utils
 			// OnDispose runs while the task is still in the list, so the parent links and a
 			// pending cancellation still apply, and it may throw before the removal below.
 			OnDispose();
-      m_allTasks[m_workThread].Remove(this);
+      LinkedList<LanlabexTask> taskList = m_allTasks[m_workThread];
+      taskList.Remove(this);
+      if (taskList.Count == 0) m_allTasks.TryRemove(m_workThread, out taskList);
       m_workThread = null;
 		}
 
     #region Static members
 
     /// <summary>
-    /// Keyed by thread. Entries are never removed, and the dictionary is not locked.
+    /// Keyed by thread; a thread's entry is removed with its last task.
     /// </summary>
-    private static Dictionary<Thread, LinkedList<LanlabexTask>> m_allTasks = new Dictionary<Thread, LinkedList<LanlabexTask>>();
+    private static ConcurrentDictionary<Thread, LinkedList<LanlabexTask>> m_allTasks = new ConcurrentDictionary<Thread, LinkedList<LanlabexTask>>();
 
     #endregion
 	}

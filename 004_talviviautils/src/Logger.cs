@@ -6,6 +6,7 @@ using System.IO;
 
 
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using log4net;
 
@@ -157,6 +158,7 @@ namespace talvivia.utils
 			// deleted and recreated, otherwise it is appended to. FileShare.Read lets other
 			// processes read the file while it is open. Any failure leaves LogFile null, and later
 			// writes then go to the console.
+			[MethodImpl(MethodImplOptions.Synchronized)]
 			set
 			{
 				try
@@ -197,7 +199,7 @@ namespace talvivia.utils
 							// If not, then create it and then the log file.
 							string directory = Path.GetDirectoryName(mLogFile);
 
-							if (!Directory.Exists(directory))
+							if (directory != string.Empty && !Directory.Exists(directory))
 							{
 								Directory.CreateDirectory(directory);
 							}
@@ -275,7 +277,7 @@ namespace talvivia.utils
 				// The instance is created on first access.
 				if(sInstance == null)
 				{
-					sInstance = new Logger();
+					Interlocked.CompareExchange(ref sInstance, new Logger(), null);
 				}
 				return sInstance;
 			}
@@ -379,6 +381,7 @@ namespace talvivia.utils
 		/// Each write is flushed so the file stays complete if the process ends. Without an open
 		/// file, output goes to the console.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		protected void WriteMessage(string pMessage, string pLevel)
 		{
 			if (mLogFileStream != null)
@@ -402,6 +405,7 @@ namespace talvivia.utils
 		/// Returns the last 1600 characters of the log file's contents.
 		/// The log file is flushed, closed and then reopened.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public String GetLastError()
 		{
 			try
@@ -432,7 +436,15 @@ namespace talvivia.utils
 				}
 			}
 			catch
-			{}
+			{
+				// A failed read leaves the stream closed; the log file is opened again so later
+				// writes still reach it.
+				if (mLogFileStream != null && !mLogFileStream.CanWrite)
+				{
+					mLogFileStream = null;
+					LogFile = mLogFile;
+				}
+			}
 
 			// Returns null when no log file is open or when reading fails.
 			return null;

@@ -57,10 +57,13 @@ namespace talvivia.utils
         {
             XmlSerializer res;
 
-            if (!m_serializers.TryGetValue(t, out res))
+            lock (m_serializers)
             {
-                res = new XmlSerializer(t);
-                m_serializers[t] = res;
+                if (!m_serializers.TryGetValue(t, out res))
+                {
+                    res = new XmlSerializer(t);
+                    m_serializers[t] = res;
+                }
             }
 
             return res;
@@ -105,16 +108,21 @@ namespace talvivia.utils
                 Directory.CreateDirectory(dir);
             }
 
-            File.Delete(path);
+            // The item is written to a file beside the old one, which it replaces only once the
+            // serialization has succeeded.
+            XmlSerializer serializer = GetXmlSerializer(item.GetType());
+            string temp = path + ".tmp";
 
-            using (TextWriter output = File.CreateText(path))
+            using (TextWriter output = File.CreateText(temp))
             {
                 XmlWriter writer = CreateXmlWriter(output);
 
-                XmlSerializer serializer = GetXmlSerializer(item.GetType());
                 serializer.Serialize(writer, item);
                 writer.Flush();
             }
+
+            File.Delete(path);
+            File.Move(temp, path);
         }
 
         #endregion

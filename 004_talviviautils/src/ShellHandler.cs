@@ -43,6 +43,8 @@ namespace talvivia.utils
                 sBitmapTable.Add(extension,
                                bitmap);
 
+                // The icon is dropped from the icon cache too, so GetFileIcon never returns it disposed.
+                sIconTable.Remove(extension);
                 icon.Dispose();
 
                 return bitmap;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Text;
 using log4net;
 using System.Text.RegularExpressions;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.IO;
 using IWshRuntimeLibrary;
@@ -105,18 +106,18 @@ namespace talvivia.utils
 			{
 				// Whitespace and "pt" are stripped so each part is a bare "width:100" or
 				// "height:50" that float.TryParse can read.
-				string style = sitylematchs[0].ToString().ToLower().Replace("\r","").Replace("\n","").Replace(" ","").Replace("pt","");
+				string style = sitylematchs[0].ToString().ToLower().Replace("\r","").Replace("\n","").Replace(" ","").Replace("pt","").TrimEnd('\'');
 				string[] styleParts = style.Split(new[] {';'});
 
                 foreach (string styleOne in styleParts)
 					{
-						if( styleOne.Contains( "width" ) && float.TryParse( styleOne.Replace("style='","").Replace( "width:" ,"" ), out width ) )
+						if( styleOne.Contains( "width" ) && float.TryParse( styleOne.Replace("style='","").Replace( "width:" ,"" ), NumberStyles.Float, CultureInfo.InvariantCulture, out width ) )
 						{
-							w = (width * UI2TB).ToString( "0.00" ) + "pt";
+							w = (width * UI2TB).ToString( "0.00", CultureInfo.InvariantCulture ) + "pt";
 						}
-						if( styleOne.Contains( "height" ) && float.TryParse( styleOne.Replace("height:", "" ), out height ) )
+						if( styleOne.Contains( "height" ) && float.TryParse( styleOne.Replace("height:", "" ), NumberStyles.Float, CultureInfo.InvariantCulture, out height ) )
 						{
-							h =  ( height *UI2TB ).ToString( "0.00" ) + "pt";
+							h =  ( height *UI2TB ).ToString( "0.00", CultureInfo.InvariantCulture ) + "pt";
 						}	
 						// The loop stops once both values are set. Callers reset w and h to empty
 						// before each call, otherwise a value from an earlier span would end the
@@ -160,8 +161,8 @@ namespace talvivia.utils
 		/// <returns></returns>
 		public static string ReplaceImageTag( string body )
 		{
-			// The explicitly closed form is tried first. The unclosed pattern is used only when no
-			// closed tag matches.
+			// The explicitly closed form is tried first. The unclosed pattern, which also matches
+			// closed tags, is used when the closed tags are fewer than the spans.
 			const string imagedataPattern = @"<v:imagedata[^>]*?src\s*=\s*[""']?([^'"">]+?)['""][^>]*?></v:imagedata>";
 			const string imagedataSimpleTagPattern = @"<v:imagedata[^>]*?src\s*=\s*[""']?([^'"">]+?)['""][^>]*?>";
 			const string normalSrcTagPattern =  @"<img[^>]*?src\s*=\s*[""']?([^'"">]+?)['""][^>]*?>";
@@ -172,7 +173,7 @@ namespace talvivia.utils
 
 			MatchCollection spanMatchs = Regex.Matches( body, spanPatten, RegexOptions.Singleline | RegexOptions.IgnoreCase );
 			MatchCollection imageTagMatchs = Regex.Matches( body, imagedataPattern, RegexOptions.Singleline | RegexOptions.IgnoreCase );
-			if( imageTagMatchs.Count == 0 )
+			if( imageTagMatchs.Count < spanMatchs.Count )
 			{
 				imageTagMatchs = Regex.Matches( body, imagedataSimpleTagPattern, RegexOptions.Singleline | RegexOptions.IgnoreCase );
 			}
@@ -322,7 +323,7 @@ namespace talvivia.utils
 		{
 			string rs = "";
 			// Get the content of the image and transfer it to base64 chars
-			System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(path);
+			using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(path))
 			using (MemoryStream ms = new MemoryStream())
 			{
 				bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);

@@ -50,6 +50,8 @@ namespace talvivia.utils.Tests
                 string path = Path.Combine(dir.Path, "s.xml");
                 Serializers.XmlSerializeToFile(item, path);
                 Assert.Equal("n", Serializers.XmlDeserializeFromFile<Sample>(path).Name);
+                Assert.ThrowsAny<Exception>(() => Serializers.XmlSerializeToFile(null, path));
+                Assert.Equal("n", Serializers.XmlDeserializeFromFile<Sample>(path).Name);
             }
         }
 
@@ -86,6 +88,11 @@ namespace talvivia.utils.Tests
             var output = new MemoryStream();
             Assert.Equal(3, StreamUtils.Pipe(new MemoryStream(Encoding.ASCII.GetBytes("xyz")), output));
             Assert.True(GCFinalizer.WaitForPendingFinalizers(5000));
+            for (int i = 0; i < 1000; i++)
+            {
+                GCFinalizer.WaitForPendingFinalizers(0); // its timer races the wait: no interrupt may reach the sleep
+                System.Threading.Thread.Sleep(1);
+            }
 
             Assert.Matches("^" + NetworkHelper.TAMALELINK + "$", "lanlabex://app?id=7");
             Assert.True(Regex.IsMatch("http://127.0.0.1:8080/tweb", "^" + NetworkHelper.URLINIPFORMAT + "$"));

@@ -47,6 +47,7 @@ namespace talvivia.utils.Tests
                 {
                     Assert.Equal(Path.Combine(dir.Path, "plans\\q1.docx"), FileUtil.GetOneDriveFileLocalPath("https://d.docs.live.net/abc/Documents/plans/q1.docx"));
                     Assert.Equal("file:///tmp/a.txt", FileUtil.GetOneDriveFileLocalPath("file:///tmp/a.txt"));
+                    Assert.Equal("", FileUtil.GetOneDriveFileLocalPath("https://d.docs.live.net/abc/Pictures/q1.png"));
                 }
                 finally
                 {

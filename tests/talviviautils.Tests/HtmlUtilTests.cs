@@ -20,6 +20,16 @@ namespace talvivia.utils.Tests
         {
             string body = "<span style='width:100pt;height:50pt;'><v:imagedata src='v.png'></v:imagedata></span>";
             Assert.Equal("<img src=\"v.png\" width=\"134.20pt\" height=\"67.10pt\" hspace=\"0\" vspace=\"0\" />", HtmlUtil.ReplaceImageTag(body));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Contains("width=\"134.87pt\"", HtmlUtil.ReplaceImageTag(body.Replace("100pt", "100.5pt")));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             string withFallback = "<span><v:imagedata src='v.png'></v:imagedata></span><![if !vml]><img src='f.png'><![endif]>";
             Assert.StartsWith("<img src='f.png'>", HtmlUtil.ReplaceImageTag(withFallback));

@@ -22,6 +22,25 @@ namespace talvivia.utils.Tests
             {
                 Assert.Throws<System.ArgumentOutOfRangeException>(() => bad.BeginAction(0.7, 0.4, null));
             }
+
+            // Threads create tasks while root tasks are listed.
+            System.Exception error = null;
+            bool done = false;
+            var lister = new System.Threading.Thread(() =>
+            {
+                try { while (!done) LanlabexTask.GetRootTasks(); }
+                catch (System.Exception e) { error = e; }
+            });
+            lister.Start();
+            for (int i = 0; i < 200; i++)
+            {
+                var worker = new System.Threading.Thread(() => { using (new LanlabexTask("worker")) { } });
+                worker.Start();
+                worker.Join();
+            }
+            done = true;
+            lister.Join();
+            Assert.Null(error);
         }
 
         [Fact]

@@ -20,6 +20,19 @@ namespace talvivia.utils.Tests
 
                 Assert.Contains("[INFO] - ", File.ReadAllText(log));
                 Assert.Contains("first entry", last);
+
+                string cwd = System.Environment.CurrentDirectory;
+                System.Environment.CurrentDirectory = dir.Path;
+                try
+                {
+                    Logger.Instance.LogFile = "bare.log";
+                    Assert.Equal("bare.log", Logger.Instance.LogFile);
+                    Logger.Instance.LogFile = null;
+                }
+                finally
+                {
+                    System.Environment.CurrentDirectory = cwd;
+                }
             }
         }
 
