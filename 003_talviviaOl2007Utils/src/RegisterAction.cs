@@ -293,8 +293,13 @@ namespace talvivia.Ol2007Utils
         // The threshold is 13, not 12 as in Register, so version 13 reaches only the User Settings
         // path.
         if (pOutlookVersion > 13) {
-          // For the 2010 addin: Delete the parent and the subkeys
-          Registry.LocalMachine.DeleteSubKey(REGISTRY_2010);
+          // For the 2010 addin: Delete the parent and the subkeys from both registry views, as
+          // Register writes both. Where the two views are one, the second finds nothing to delete.
+          foreach (RegistryView view in new RegistryView[] { RegistryView.Registry64, RegistryView.Registry32 }) {
+            using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view)) {
+              root.DeleteSubKey(REGISTRY_2010, false);
+            }
+          }
         }
         // Get the root key for all of the office user settings
         key = Registry.LocalMachine.OpenSubKey(USER_SETTINGS, true);
