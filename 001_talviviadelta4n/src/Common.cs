@@ -234,9 +234,8 @@ namespace talvivia.delta4n {
           }
         }
         else {
-          String bDir4 = Path.Combine(
-            @"My_Lanlabex_Documents\System", "Delta");
-          baseDir = Path.Combine(baseDir, bDir4);
+          baseDir = Path.Combine(baseDir, Path.Combine(
+            @"My_Lanlabex_Documents\System", "Delta"));
         }
       }
 
@@ -257,8 +256,7 @@ namespace talvivia.delta4n {
     /// if it does not exist.</param>
     /// <returns>The configuration directory of the Delta application.</returns>
     public static String GetConfigDirectory(bool pCreateIfNotExist) {
-      // The initial "Conf" is always overwritten by the assignment in the condition below.
-      String confDir = "Conf";
+      String confDir;
 
       // This uses the same order of sources as GetBaseDirectory, but every branch ends in a Conf
       // folder. For example, LANLABEX_DELTA=C:\d gives C:\d\Conf, and the registry source is
@@ -999,11 +997,11 @@ namespace talvivia.delta4n {
     /// <summary>
     /// Clone an existing application.
     /// </summary>
-    /// <param name="pMary">The application to clone.</param>
+    /// <param name="pApp">The application to clone.</param>
     /// <returns>The cloned application.</returns>
-    internal static TSSDeltaApp Clone(TSSDeltaApp pMary) {
+    internal static TSSDeltaApp Clone(TSSDeltaApp pApp) {
       return
-        CreateDeltaApplication(pMary.Name, pMary.ID, pMary.Path, pMary.Version);
+        CreateDeltaApplication(pApp.Name, pApp.ID, pApp.Path, pApp.Version);
     }
 
     /// <summary>
@@ -1053,9 +1051,9 @@ namespace talvivia.delta4n {
         builder.AppendLine(pLabel + ": " + pList.Count + " item(s).");
         int n = 0;
         int len = pList.Count;
-        foreach (string db in pList) {
+        foreach (string item in pList) {
           // Entries are numbered from 1, and the last line has no trailing newline.
-          String s = String.Format("{0}. {1}", ++n, db);
+          String s = String.Format("{0}. {1}", ++n, item);
           if (n == len) {
             builder.Append(s);
           }
@@ -1150,8 +1148,8 @@ namespace talvivia.delta4n {
 
       // This matches a run of one or more non-'%' characters between two '%' signs, such as
       // "%LANLABEX_HOME%". An empty pair "%%" is not matched.
-      Regex unix = new Regex(@"[%][^%]+[%]");
-      MatchCollection mc = unix.Matches(pSource);
+      Regex envVarPattern = new Regex(@"[%][^%]+[%]");
+      MatchCollection mc = envVarPattern.Matches(pSource);
       // Matches never returns null; when nothing matches, the loop simply runs zero times.
       if (mc == null) {
         return pSource;
@@ -1160,16 +1158,16 @@ namespace talvivia.delta4n {
       string value = pSource;
       IDictionary envVars = CreateEnvVarDict();
       foreach (Match m in mc) {
-        string unixVar = m.Value;
+        string envVarToken = m.Value;
         // Lookup ignores case because every key in the dictionary is upper-cased. A name that is
         // not found leaves the %...% text in place.
-        string varName = unixVar.Trim(sTrimChars).ToUpper();
+        string varName = envVarToken.Trim(sTrimChars).ToUpper();
         string repl = envVars[varName] as string;
 
         if (repl != null) {
           // Replace swaps every occurrence of the token, so a name that appears twice is resolved
           // in one step and the second match finds nothing left to change.
-          value = value.Replace(unixVar, repl);
+          value = value.Replace(envVarToken, repl);
         }
       }
       return value;
