@@ -436,8 +436,7 @@ namespace talvivia.delta4n.deployer
 
             if (pLog != null && pLog.IsDebugEnabled)
             {
-                List<string> dummy = new List<string>(manifestFiles);
-                string msg = Common.PrintContents("Found manifests", dummy);
+                string msg = Common.PrintContents("Found manifests", manifestFiles);
                 pLog.Debug(msg);
             }
 
@@ -533,9 +532,9 @@ namespace talvivia.delta4n.deployer
         internal static void DeleteProdDirs (List<string> pDirnames, string pHomeDir, log4net.ILog pLog)
         {
             string lProdBase = Common.GetProductionBaseDirectory(pHomeDir);
-            foreach (string pProdDir in pDirnames)
+            foreach (string prodDir in pDirnames)
             {
-                string lPath = Path.Combine(lProdBase, pProdDir);
+                string lPath = Path.Combine(lProdBase, prodDir);
 
                 try
                 {
@@ -561,9 +560,9 @@ namespace talvivia.delta4n.deployer
         internal static void DeleteSigFiles(List<string> pSigFiles, string pHomeDir, log4net.ILog pLog)
         {
             string lProdBase = Common.GetProductionBaseDirectory(pHomeDir);
-            foreach (string pSigFile in pSigFiles)
+            foreach (string sigFile in pSigFiles)
             {
-                string lPath = Path.Combine(lProdBase, pSigFile);
+                string lPath = Path.Combine(lProdBase, sigFile);
 
                 try
                 {

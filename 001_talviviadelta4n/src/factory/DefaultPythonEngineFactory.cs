@@ -135,15 +135,11 @@ namespace talvivia.delta4n.factory
 
                 DoInvoke("Create.deploy", new VoidDelegate(delegate ()
                 {
-                    try 
-                    { 
-                        if (mHostLog != null) { mHostLog.Debug(pApp.Name + ": executing deploy()"); }
+                    if (mHostLog != null) { mHostLog.Debug(pApp.Name + ": executing deploy()"); }
 
-                        engine.Execute("deploy()" + System.Environment.NewLine);
+                    engine.Execute("deploy()" + System.Environment.NewLine);
 
-                        if (mHostLog != null) { mHostLog.Debug(pApp.Name + ": deploy() completed."); }
-                    }
-                    catch { throw; }
+                    if (mHostLog != null) { mHostLog.Debug(pApp.Name + ": deploy() completed."); }
                 }));
             }
             catch(Exception)
@@ -250,7 +246,7 @@ namespace talvivia.delta4n.factory
             string[] requiredFunctions = new string[] { "deploy", "undeploy" };
             for (int i = 0; i < requiredFunctions.Length; i++)
             {
-                if (!((IDictionary<string, object>)pEngine.DefaultModule.Globals).ContainsKey(requiredFunctions[i]))
+                if (!pEngine.DefaultModule.Globals.ContainsKey(requiredFunctions[i]))
                 {
                     throw new Exception("required function not found: " + requiredFunctions[i] + "()");
                 }

@@ -293,8 +293,7 @@ namespace talvivia.delta4n.gui {
                 }
 
                 if (lChooser.ShowDialog(pOwner) == DialogResult.OK) {
-                    String[] lFilePaths = lChooser.FileNames;
-                    lFiles.AddRange(lFilePaths);
+                    lFiles.AddRange(lChooser.FileNames);
                 }
             }
 
@@ -318,8 +317,7 @@ namespace talvivia.delta4n.gui {
                 }
 
                 if (lChooser.ShowDialog(pOwner) == DialogResult.OK) {
-                    String lFilePath = lChooser.FileName;
-                    lExecFilePath = lFilePath;
+                    lExecFilePath = lChooser.FileName;
                 }
             }
 
