@@ -20,7 +20,7 @@ namespace talvivia.delta4n {
     /// <summary>
     /// factory method for Delta instance. Must supply parameters below:
     /// <example>
-    /// IDeltaMap delta = DeltaFactory.createDelta(
+    /// IDeltaMap delta = DeltaFactory.CreateDelta(
     /// pBaseDirectory,
     /// pHostName,
     /// pConfig,
@@ -230,17 +230,17 @@ namespace talvivia.delta4n {
             if(Common.HOST_LOG_APPENDER_NAME.Equals(fileAppender.Name)) {
               // This call omits the create flag, so the folder may not exist yet when the appender
               // opens its file.
-              String homeDir = Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName);
-              homeDir = Path.Combine(homeDir, Common.HOST_LOG_FILE_NAME);
-              fileAppender.File = homeDir;
+              String logFile = Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName);
+              logFile = Path.Combine(logFile, Common.HOST_LOG_FILE_NAME);
+              fileAppender.File = logFile;
               // Setting File alone is not enough; ActivateOptions reopens the stream at the new
               // path.
               fileAppender.ActivateOptions(); // causes log4net to reinitialize write stream to log file
             }
             else if(Common.GUEST_LOG_APPENDER_NAME.Equals(fileAppender.Name)) {
-              String homeDir = Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName);
-              homeDir = Path.Combine(homeDir, Common.GUEST_LOG_FILE_NAME);
-              fileAppender.File = homeDir;
+              String logFile = Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName);
+              logFile = Path.Combine(logFile, Common.GUEST_LOG_FILE_NAME);
+              fileAppender.File = logFile;
               fileAppender.ActivateOptions(); // causes log4net to reinitialize write stream to log file
             }
           }

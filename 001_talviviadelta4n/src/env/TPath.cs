@@ -288,11 +288,11 @@ namespace talvivia.delta4n.env
       foreach (Match match in matchColEnvVar)
       {
         // get the current match value
-        string strEnvVarFoundAndTrimmed = match.Value;
+        string strEnvVarFound = match.Value;
 
         // trim the match of the environment variable indicator character
         // and convert it to uppercase.
-        string strEnvVarTrimmedAndUpper = strEnvVarFoundAndTrimmed.Trim(charrPercentSign).ToUpper();
+        string strEnvVarTrimmedAndUpper = strEnvVarFound.Trim(charrPercentSign).ToUpper();
         
         // get the environment variable contents
         string strEnvVarContents;
@@ -303,7 +303,7 @@ namespace talvivia.delta4n.env
         // variable contents, do not actually break the original because
         //we may replace the same variables multiple times
         if (strEnvVarContents != null)
-          strWorkingString = strWorkingString.Replace(strEnvVarFoundAndTrimmed, strEnvVarContents);
+          strWorkingString = strWorkingString.Replace(strEnvVarFound, strEnvVarContents);
       }
 
       return strWorkingString;

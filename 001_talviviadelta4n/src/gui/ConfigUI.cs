@@ -51,10 +51,10 @@ namespace talvivia.delta4n.gui {
       Color attention = Color.Crimson;
       Color normal = Color.Black;
       
-      bool address = CheckNonEmpty(
+      bool hasAddress = CheckNonEmpty(
         mAddressInput, mAddressLabel, mOKButton, mTryButton, attention, normal);
         
-      if (address) {
+      if (hasAddress) {
         mOKButton.Enabled = true;
         mTryButton.Enabled = true;
       } else {
