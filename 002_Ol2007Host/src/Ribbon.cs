@@ -341,7 +341,7 @@ namespace Ol2007Host {
 			IEnumerator<IAppAndEngine> i = Globals.ThisAddIn.Delta.Get<IDeployer>().GetDeltaApplications().GetEnumerator();
 
 			while (i.MoveNext()) {
-				IAppAndEngine vAppEng = (IAppAndEngine)i.Current;
+				IAppAndEngine vAppEng = i.Current;
 
 				// The first application whose ID matches wins. The list is scanned again on every
 				// callback, and a null pID throws here.
