@@ -25,17 +25,12 @@ namespace Ol2007Host
     [PermissionSet(SecurityAction.Demand, Name="FullTrust")]
 	public sealed partial class ThisAddIn : IHost
     {
-		private static readonly string HOST_NAME;
+		private static readonly string HOST_NAME = "ol2007";
 
 		private IDeltaMap mDelta;
 		private BootstrapLog mLog;
 		private Ribbon ribbon;
 		private bool mTransferEnabled;
-
-		static ThisAddIn()
-		{
-			HOST_NAME = "ol2007";
-		}
 
 		protected override Object RequestService(Guid pServiceGuid)
 		{
@@ -82,14 +77,13 @@ namespace Ol2007Host
 		        if (log != null) log.Log("Start up");
 		        
 				// Create and initialize Delta
-				string sDeployPath = null;
-				string lDataDir = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalviVia"), "Delta"), HOST_NAME);
-				sDeployPath = Common.GetBaseDirectory(true);
+				string lLogConfigPath = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalviVia"), "Delta"), HOST_NAME);
+				string sDeployPath = Common.GetBaseDirectory(true);
 				string lConfigDir = Common.GetConfigDirectory(true);
 
 				IConfig lConfig = new ServerAddressConfig(lConfigDir);
 				lConfig.ConfigUI = new ConfigQuery(lConfigDir);
-				mDelta = DeltaFactory.CreateDelta(sDeployPath, HOST_NAME, lConfig, lDataDir, this, Init);
+				mDelta = DeltaFactory.CreateDelta(sDeployPath, HOST_NAME, lConfig, lLogConfigPath, this, Init);
 				
 				Version version = Assembly.GetExecutingAssembly().GetName().Version;
 				lConfig.Refresh();
@@ -155,9 +149,9 @@ namespace Ol2007Host
 			{
 				if (mLog == null)
 				{
-					string baseDir = Common.GetHomeDirectory(Common.GetBaseDirectory(true), HOST_NAME, true);
-					baseDir = Path.Combine(baseDir, "startup.log");
-					mLog = new BootstrapLog(baseDir);
+					string logPath = Common.GetHomeDirectory(Common.GetBaseDirectory(true), HOST_NAME, true);
+					logPath = Path.Combine(logPath, "startup.log");
+					mLog = new BootstrapLog(logPath);
 				}
 				
 				return mLog;
@@ -199,8 +193,7 @@ namespace Ol2007Host
 	    
 	    private static string GetDevBaseDirectory()
 	    {
-    		string lAppDir = Path.Combine(Path.Combine(Common.GetAssemblyCodeBase(), @"..\.."), "Dev");
-    		return lAppDir;	    	
+    		return Path.Combine(Path.Combine(Common.GetAssemblyCodeBase(), @"..\.."), "Dev");
 	    }
 	    
 	    /// <summary>
