@@ -38,8 +38,7 @@ namespace talvivia.Ol2007Utils {
           if (rval == 0) {
             log.WriteLine("Caspol execution successful.");
           } else {
-            String stat = "caspol.exe execution failed with return code: " + rval;
-            log.WriteLine("Error: " + stat);
+            log.WriteLine("Error: caspol.exe execution failed with return code: " + rval);
           }
         }
         catch (Exception e) {

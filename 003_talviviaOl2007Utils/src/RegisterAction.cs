@@ -213,7 +213,7 @@ namespace talvivia.Ol2007Utils
       if (pOutlookVersion > 12) {
         // The same values are written to both the 64-bit and the 32-bit registry views, so either
         // bitness of Outlook finds the add-in.
-        using (RegistryKey key = (RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))) {
+        using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
           using (RegistryKey addInKey = key.CreateSubKey(REGISTRY_2010, RegistryKeyPermissionCheck.ReadWriteSubTree)) {
             addInKey.SetValue("CommandLineSafe", 1, RegistryValueKind.DWord);
             addInKey.SetValue("Description", "Contoso Outlook Plugin Host", RegistryValueKind.String);
@@ -222,16 +222,16 @@ namespace talvivia.Ol2007Utils
             addInKey.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
             // The manifest value is a file URL to the installed .vsto with the "|vstolocal" suffix
             // appended.
-            addInKey.SetValue("Manifest", ("file:///" + Path.Combine(pInstallPath, "Ol2007Host.vsto") + "|vstolocal"));
+            addInKey.SetValue("Manifest", "file:///" + Path.Combine(pInstallPath, "Ol2007Host.vsto") + "|vstolocal");
           }
         }
-        using (RegistryKey key = (RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))) {
+        using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)) {
           using (RegistryKey addInKey = key.CreateSubKey(REGISTRY_2010, RegistryKeyPermissionCheck.ReadWriteSubTree)) {
             addInKey.SetValue("CommandLineSafe", 1, RegistryValueKind.DWord);
             addInKey.SetValue("Description", "Contoso Outlook Plugin Host", RegistryValueKind.String);
             addInKey.SetValue("FriendlyName", "Ol2007Host", RegistryValueKind.String);
             addInKey.SetValue("LoadBehavior", 3, RegistryValueKind.DWord);
-            addInKey.SetValue("Manifest", ("file:///" + Path.Combine(pInstallPath, "Ol2007Host.vsto") + "|vstolocal"));
+            addInKey.SetValue("Manifest", "file:///" + Path.Combine(pInstallPath, "Ol2007Host.vsto") + "|vstolocal");
           }
         }
       } else {
@@ -411,7 +411,7 @@ namespace talvivia.Ol2007Utils
     internal static int GetOutlookVersionFromRegistry(RegistryKey pRoot, int pMaxNumber, TextWriter pLog) {
       int val = OUTLOOK_VERSION_UNDEFINED;
       try {
-        val = (TryCurVer(pRoot));
+        val = TryCurVer(pRoot);
         if (val > OUTLOOK_VERSION_UNDEFINED) {
           // CurVer is tried first; any failure, including a non-numeric suffix, is logged and the
           // numbered scan follows.
