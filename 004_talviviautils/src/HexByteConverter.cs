@@ -108,7 +108,7 @@ namespace talvivia.utils
     /// </summary>
     static public string ByteToHexBroken(byte b)
     {
-      int ibNib2 = (int)(b + 128);
+      int ibNib2 = b + 128;
       char nib1 = map[b & 0x0F];
       char nib2 = map[(ibNib2 >> 4) & 0x0F];
 

@@ -13,7 +13,7 @@ namespace talvivia.utils
 		/// <summary>
 		/// Formats as year.month.day.hour.minute.second with no zero padding.
 		/// </summary>
-		private static string FILETIMEtoDataTime( System.Runtime.InteropServices.ComTypes.FILETIME time )		
+		private static string FILETIMEtoDateTime( System.Runtime.InteropServices.ComTypes.FILETIME time )		
 		{
 			IntPtr filePtr = Marshal.AllocHGlobal( Marshal.SizeOf( typeof( System.Runtime.InteropServices.ComTypes.FILETIME ) ) );
 			IntPtr syssTime = Marshal.AllocHGlobal( Marshal.SizeOf (  typeof( Win32.SYSTEMTIME ) ) );	
@@ -59,12 +59,12 @@ namespace talvivia.utils
 					if( !found )
 						return cachedName;
                     Win32.INTERNET_CACHE_ENTRY_INFO cacheEntry = (Win32.INTERNET_CACHE_ENTRY_INFO) Marshal.PtrToStructure(entry, typeof(Win32.INTERNET_CACHE_ENTRY_INFO));
-					cachedName = (string ) Marshal.PtrToStringAuto( cacheEntry.lpszLocalFileName );
+					cachedName = Marshal.PtrToStringAuto( cacheEntry.lpszLocalFileName );
 				
 					// When the wide-string read does not contain that folder name, the pointer is
 					// read again as ANSI.
 					if( cachedName.IndexOf( "Temporary Internet Files" ) == -1 )
-						cachedName = (string ) Marshal.PtrToStringAnsi( cacheEntry.lpszLocalFileName );
+						cachedName = Marshal.PtrToStringAnsi( cacheEntry.lpszLocalFileName );
 				}
 				catch( Exception ex ) 
 				{

@@ -11,7 +11,7 @@ namespace talvivia.utils
 		/// <summary>
 		/// Fraction of this task completed, in the range 0..1.
 		/// </summary>
-		private double m_progress = 0.0f;
+		private double m_progress = 0.0;
 		/// <summary>
 		/// Share of this task's progress that the running action covers; null until the first
 		/// BeginAction.

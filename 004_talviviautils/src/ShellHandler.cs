@@ -79,12 +79,12 @@ namespace talvivia.utils
             
             Win32.SHFILEINFO shf = new Win32.SHFILEINFO();
 
-            uint flags = (uint)(Win32.SHGFI_USEFILEATTRIBUTES | Win32.SHGFI_ICON | Win32.SHGFI_SMALLICON);
+            uint flags = Win32.SHGFI_USEFILEATTRIBUTES | Win32.SHGFI_ICON | Win32.SHGFI_SMALLICON;
 
             int res = (Win32.SHGetFileInfo(extension, Win32.FILE_ATTRIBUTE_NORMAL,
                             ref shf,
-                            (int)Marshal.SizeOf(shf),
-                            (uint)flags
+                            Marshal.SizeOf(shf),
+                            flags
                           ));
 
             if (res == 0)
@@ -117,7 +117,7 @@ namespace talvivia.utils
             uint flags = Win32.SHGFI_TYPENAME | Win32.SHGFI_DISPLAYNAME | Win32.SHGFI_USEFILEATTRIBUTES;
             int res = (Win32.SHGetFileInfo(extension, Win32.FILE_ATTRIBUTE_NORMAL,
                 ref shf,
-                (int)Marshal.SizeOf(shf),
+                Marshal.SizeOf(shf),
                 flags
               ));
 
@@ -142,7 +142,7 @@ namespace talvivia.utils
             uint flags = Win32.SHGFI_TYPENAME | Win32.SHGFI_DISPLAYNAME | Win32.SHGFI_USEFILEATTRIBUTES;
             int res = (Win32.SHGetFileInfo(extension, Win32.FILE_ATTRIBUTE_NORMAL,
                 ref shf,
-                (int)Marshal.SizeOf(shf),
+                Marshal.SizeOf(shf),
                 flags
               ));
 
