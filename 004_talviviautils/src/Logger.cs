@@ -182,7 +182,7 @@ namespace talvivia.utils
 						if (File.Exists(mLogFile))
 						{
 							FileInfo logFileInfo = new FileInfo(mLogFile);
-							if (logFileInfo.Length > (10 * 1024 * 1024) )
+							if (logFileInfo.Length > MAX_LOG_LENGTH)
 							{
 								File.Delete(mLogFile);
 
@@ -297,7 +297,7 @@ namespace talvivia.utils
 			string strFileName = string.Empty;
 			string strMethod = string.Empty;
 			string strLineNumber = string.Empty;
-			Object method = null;
+			MethodBase method = null;
 
 			try
 			{
@@ -318,7 +318,7 @@ namespace talvivia.utils
 					method = sf.GetMethod();
 					if (method != null)
 					{
-						strMethod = (method as MethodBase).Name;
+						strMethod = method.Name;
 					}
 					// The line number is "0", not empty, when the frame has no file information.
 					strLineNumber = sf.GetFileLineNumber().ToString();
