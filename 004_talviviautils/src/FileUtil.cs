@@ -111,10 +111,10 @@ namespace talvivia.utils
 						// Cuts the name so that directory + separator + name + number + extension
 						// fits in maxLength. Example: maxLength 20, directory length 10, "1.txt"
 						// gives 20 - (5 + 10 + 1) = 4 characters of name.
-						string zFileName = (maxLength >= testPathLength) && targetPath.Length > maxLength ? filename.Substring(0, (maxLength - (numNExt.Length + directory.Length + 1))) : filename;
+						string trimmedFileName = (maxLength >= testPathLength) && targetPath.Length > maxLength ? filename.Substring(0, (maxLength - (numNExt.Length + directory.Length + 1))) : filename;
 					
 					// Complete name = filename + num + extension
-                string numberedFileName = zFileName + numNExt;
+                string numberedFileName = trimmedFileName + numNExt;
 
                 // Replaces the filename at the end of targetPath.
                 targetPath = Path.Combine(directory, numberedFileName);

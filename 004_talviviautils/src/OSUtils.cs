@@ -67,7 +67,7 @@ namespace talvivia.utils
 
                 if (fnPtr != IntPtr.Zero)
                 {
-                    return (IsWow64ProcessDelegate)Marshal.GetDelegateForFunctionPointer((IntPtr)fnPtr, typeof(IsWow64ProcessDelegate));
+                    return (IsWow64ProcessDelegate)Marshal.GetDelegateForFunctionPointer(fnPtr, typeof(IsWow64ProcessDelegate));
                 }
             }
 
@@ -91,7 +91,7 @@ namespace talvivia.utils
             }
         }
 
-        #region Cool Section
+        #region Bitness
 
         /// <summary>
         /// Are we running on a 64 bit machine.
@@ -461,24 +461,24 @@ namespace talvivia.utils
                         string desktopKey = "SOFTWARE\\Microsoft\\Office\\" + version.ToString("0.0") + "\\Outlook";
                         string clickToRunKey = "SOFTWARE\\Microsoft\\Office\\ClickToRun\\REGISTRY\\MACHINE\\Software\\Microsoft\\Office\\" + version.ToString("0.0") + "\\Outlook";
                         // check for traditional desktop outlook installed
-                        object os = GetRegistryValue(desktopKey, "Bitness");
+                        object bitness = GetRegistryValue(desktopKey, "Bitness");
 
-                        if (os == null)
+                        if (bitness == null)
                         {
                             // check for click to run office installed
-                            os = GetRegistryValue(clickToRunKey, "Bitness");
+                            bitness = GetRegistryValue(clickToRunKey, "Bitness");
                         }
 
-                        if (os == null)
+                        if (bitness == null)
                         {
                             Logger.Instance.Info("Couldn't find outlook version key in registry. Take it as 32 bitness.");
                         }
                         else
                         {
-                            string strOS = os.ToString();
-                            Logger.Instance.Info(String.Format("Bitness value is: {0}", strOS));
+                            string strBitness = bitness.ToString();
+                            Logger.Instance.Info(String.Format("Bitness value is: {0}", strBitness));
 
-                            result = ("x64" == strOS);
+                            result = ("x64" == strBitness);
                         }
                     }
                 }
@@ -494,17 +494,17 @@ namespace talvivia.utils
             string desktopKey = "SOFTWARE\\Microsoft\\Office\\" + ((int)ov).ToString("0.0") + "\\Outlook";
             string clickToRunKey = "SOFTWARE\\Microsoft\\Office\\ClickToRun\\REGISTRY\\MACHINE\\Software\\Microsoft\\Office\\" + ((int)ov).ToString("0.0") + "\\Outlook";
             
-            object os = GetRegistryValue(desktopKey, "Bitness");
-            if (os == null)
+            object bitness = GetRegistryValue(desktopKey, "Bitness");
+            if (bitness == null)
             {
-                os = GetRegistryValue(clickToRunKey, "Bitness");
+                bitness = GetRegistryValue(clickToRunKey, "Bitness");
             }
 
-            if (os != null)
+            if (bitness != null)
             {
-                string strOS = os.ToString();
+                string strBitness = bitness.ToString();
 
-                if ("x64" == strOS)
+                if ("x64" == strBitness)
                 {
                     result = true;
                 }

@@ -101,12 +101,12 @@ namespace talvivia.utils
 			const float UI2TB = 1.342f;
 			float width = 0;
 			float height = 0;
-			MatchCollection sitylematchs = Regex.Matches( src, stylePattern, RegexOptions.Singleline | RegexOptions.IgnoreCase );
-			if( sitylematchs.Count > 0 )
+			MatchCollection styleMatchs = Regex.Matches( src, stylePattern, RegexOptions.Singleline | RegexOptions.IgnoreCase );
+			if( styleMatchs.Count > 0 )
 			{
 				// Whitespace and "pt" are stripped so each part is a bare "width:100" or
 				// "height:50" that float.TryParse can read.
-				string style = sitylematchs[0].ToString().ToLower().Replace("\r","").Replace("\n","").Replace(" ","").Replace("pt","").TrimEnd('\'');
+				string style = styleMatchs[0].ToString().ToLower().Replace("\r","").Replace("\n","").Replace(" ","").Replace("pt","").TrimEnd('\'');
 				string[] styleParts = style.Split(new[] {';'});
 
                 foreach (string styleOne in styleParts)

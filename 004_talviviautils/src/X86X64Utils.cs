@@ -150,9 +150,7 @@ namespace talvivia.utils
                 String tscoreservicesPath = "\"" + System.IO.Path.Combine(mAppPath, TSCORESERVICES) + "\"";
                 mLogger.Log("TSCoreServices.exe path is {0}", tscoreservicesPath);
 
-                // TSCoreIsNotRunnig returns true when the service is running, so this branch runs
-                // only when it is not.
-                if (!OSUtils.IsOutlookx64() && !TSCoreIsNotRunnig())
+                if (!OSUtils.IsOutlookx64() && !TSCoreIsRunning())
                 {
                     ProcessStartInfo procStartInfos = new ProcessStartInfo();
                     procStartInfos.FileName = corflagsPath;
@@ -192,7 +190,7 @@ namespace talvivia.utils
         /// <summary>
         /// True when at least one TSCoreServices process is found.
         /// </summary>
-        private bool TSCoreIsNotRunnig()
+        private bool TSCoreIsRunning()
         {
             // Process names carry no extension, so ".exe" is stripped before the lookup.
             Process[] runningProcess = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(TSCORESERVICES));
