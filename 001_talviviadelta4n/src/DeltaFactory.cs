@@ -230,16 +230,16 @@ namespace talvivia.delta4n {
             if(Common.HOST_LOG_APPENDER_NAME.Equals(fileAppender.Name)) {
               // This call omits the create flag, so the folder may not exist yet when the appender
               // opens its file.
-              String logFile = Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName);
-              logFile = Path.Combine(logFile, Common.HOST_LOG_FILE_NAME);
+              String logFile = Path.Combine(
+                Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName), Common.HOST_LOG_FILE_NAME);
               fileAppender.File = logFile;
               // Setting File alone is not enough; ActivateOptions reopens the stream at the new
               // path.
               fileAppender.ActivateOptions(); // causes log4net to reinitialize write stream to log file
             }
             else if(Common.GUEST_LOG_APPENDER_NAME.Equals(fileAppender.Name)) {
-              String logFile = Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName);
-              logFile = Path.Combine(logFile, Common.GUEST_LOG_FILE_NAME);
+              String logFile = Path.Combine(
+                Common.GetHomeDirectory(pBaseDirectory, pTargetApplicationName), Common.GUEST_LOG_FILE_NAME);
               fileAppender.File = logFile;
               fileAppender.ActivateOptions(); // causes log4net to reinitialize write stream to log file
             }

@@ -149,8 +149,7 @@ namespace Ol2007Host
 			{
 				if (mLog == null)
 				{
-					string logPath = Common.GetHomeDirectory(Common.GetBaseDirectory(true), HOST_NAME, true);
-					logPath = Path.Combine(logPath, "startup.log");
+					string logPath = Path.Combine(Common.GetHomeDirectory(Common.GetBaseDirectory(true), HOST_NAME, true), "startup.log");
 					mLog = new BootstrapLog(logPath);
 				}
 				
